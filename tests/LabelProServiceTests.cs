@@ -128,5 +128,69 @@ namespace Tests
                 new { flag = "1" }));
             Assert.Equal(0, service.QueryTodoPrintJob("0001").Rows.Count);
         }
+
+        [Fact]
+        public void AutoPackageNo_counts_only_this_branch_day_and_length()
+        {
+            string yesterday = DateTime.Now.AddDays(-1).ToString("yyMMdd");
+            Execute("insert into t_jh_package_info(package_no, print_flag) values(@package_no, '0')", new[]
+            {
+                new { package_no = $"0001{today}00042" },
+                new { package_no = $"0001{yesterday}00099" },
+                new { package_no = $"0002{today}00077" },
+                new { package_no = $"0001{today}999990" },
+            });
+
+            Assert.Equal($"0001{today}00043", service.AutoPackageNo("0001", "op1", ""));
+        }
+
+        [Fact]
+        public void AutoPackageNo_in_a_rolled_back_caller_transaction_keeps_no_number()
+        {
+            using (IDbConnection conn = standIn.GetConnection(""))
+            {
+                conn.Open();
+                using (IDbTransaction transaction = conn.BeginTransaction())
+                {
+                    Assert.Equal($"0001{today}00001", service.AutoPackageNo("0001", "op1", "", transaction));
+                    transaction.Rollback();
+                }
+            }
+
+            Assert.Equal($"0001{today}00001", service.AutoPackageNo("0001", "op1", ""));
+        }
+
+        [Fact]
+        public void CreateBoxPackageNo_gives_up_on_each_branch_when_every_attempt_fails()
+        {
+            Execute("drop table t_jh_package_info");
+
+            Assert.Empty(service.CreateBoxPackageNo(new CreateBoxPackageNoParams
+            {
+                create_qty = 2,
+                branch_nos = new List<string> { "0001", "0002" },
+                oper_id = "op1",
+            }));
+        }
+
+        [Fact]
+        public void UpdateAutoPrintJobStatus_fails_when_no_flow_id_matches()
+        {
+            QueueBoxes();
+
+            Assert.False(service.UpdateAutoPrintJobStatus(new List<int> { 999 }).success);
+        }
+
+        [Fact]
+        public void QueryTodoPrintJob_returns_an_empty_table_when_its_query_fails()
+        {
+            QueueBoxes();
+            Execute("drop table t_jh_sheet_detail");
+
+            DataTable rows = service.QueryTodoPrintJob("0001");
+
+            Assert.Equal(0, rows.Rows.Count);
+            Assert.Equal(0, rows.Columns.Count);
+        }
     }
 }
