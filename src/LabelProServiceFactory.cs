@@ -92,9 +92,9 @@ namespace JalviNo.eShop.Tools.LabelProServices
                     }
                     catch (Exception ex)
                     {
-                        // A rollback leaves the list holding any numbers added before the
-                        // exception.
+                        // A rollback stores none of the numbers, so none are returned.
                         transaction.Rollback();
+                        list.Clear();
                     }
                 }
             }
@@ -172,13 +172,13 @@ namespace JalviNo.eShop.Tools.LabelProServices
                 int result = _trans.Connection.Execute(insertSql, p1, _trans);
                 #endregion 增加新箱号
 
-                // An empty string always means no row was added; an exception here also turns into
-                // "".
+                // An empty string always means no row was added; an exception goes to the caller,
+                // who owns the transaction.
                 return result > 0 ? package_no : "";
             }
             catch (Exception ex)
             {
-                return "";
+                throw;
             }
         }
         /// <summary>
@@ -230,6 +230,10 @@ namespace JalviNo.eShop.Tools.LabelProServices
         public ResponseDto UpdateAutoPrintJobStatus(List<int> flowIdList)
         {
             ResponseDto responseDto = new ResponseDto();
+            if (flowIdList.Count == 0)
+            {
+                return responseDto;
+            }
             // The ids are joined into the IN list as text.
             var updateSql = "Update t_jh_package_info set print_flag=1 , print_date=getdate() where flow_id in ({0}) ";
             var flowIds = string.Join(",", flowIdList);//参数

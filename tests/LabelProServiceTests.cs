@@ -163,7 +163,14 @@ namespace Tests
         [Fact]
         public void CreateBoxPackageNo_gives_up_on_each_branch_when_every_attempt_fails()
         {
-            Execute("drop table t_jh_package_info");
+            // Both branches' daily sequences are full, and the number after 99999 is taken.
+            Execute("insert into t_jh_package_info(package_no, print_flag) values(@package_no, '0')", new[]
+            {
+                new { package_no = $"0001{today}99999" },
+                new { package_no = $"0001{today}100000" },
+                new { package_no = $"0002{today}99999" },
+                new { package_no = $"0002{today}100000" },
+            });
 
             Assert.Empty(service.CreateBoxPackageNo(new CreateBoxPackageNoParams
             {
@@ -171,6 +178,21 @@ namespace Tests
                 branch_nos = new List<string> { "0001", "0002" },
                 oper_id = "op1",
             }));
+        }
+
+        [Fact]
+        public void CreateBoxPackageNo_returns_no_numbers_when_the_batch_is_rolled_back()
+        {
+            // Branch 0002's first insert fails with a database error, after branch 0001's two.
+            Execute("create trigger refuse_0002 before insert on t_jh_package_info when new.package_no like '0002%' begin select raise(abort, 'refused'); end");
+
+            Assert.Empty(service.CreateBoxPackageNo(new CreateBoxPackageNoParams
+            {
+                create_qty = 2,
+                branch_nos = new List<string> { "0001", "0002" },
+                oper_id = "op1",
+            }));
+            Assert.Empty(Query<string>("select package_no from t_jh_package_info"));
         }
 
         [Fact]
