@@ -202,8 +202,8 @@ namespace JalviNo.eShop.Tools.LabelProServices
             ";
             try
             {
-                string package_no = trans.Connection.Query<string>(sql, new { tempStr = tempStr }, trans, true).ToList().FirstOrDefault();
-                int i = 1;
+                string package_no = trans.Connection.Query<string>(sql, new { tempStr = tempStr }, trans, true).FirstOrDefault();
+                int i;
                 // When no number exists yet for today, TryParse fails and the value becomes 0, so
                 // the first box of the day gets sequence 00001.
                 i = int.TryParse(package_no, out i) ? i : 0;
