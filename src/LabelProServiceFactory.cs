@@ -163,13 +163,13 @@ namespace JalviNo.eShop.Tools.LabelProServices
                                 insert into t_jh_package_info(package_no,sheet_no,oper_id,oper_date,print_flag) values(@package_no,@sheet_no,@oper_id,getdate(),'0')
                             end
                             ";
-                var p1 = new
+                var insertParams = new
                 {
                     package_no = package_no,
                     sheet_no = sheet_no,
                     oper_id = oper_id,
                 };
-                int result = _trans.Connection.Execute(insertSql, p1, _trans);
+                int result = _trans.Connection.Execute(insertSql, insertParams, _trans);
                 #endregion 增加新箱号
 
                 // An empty string always means no row was added; an exception goes to the caller,
@@ -189,20 +189,20 @@ namespace JalviNo.eShop.Tools.LabelProServices
         private string CreateNewPackageNo(IDbTransaction trans, string branch_no)
         {
             string now_str = DateTime.Now.ToString("yyMMdd");      //得到的时间字符串如：161031
-            string tempStr = string.Format("{0}{1}", branch_no, now_str);
+            string prefix = string.Format("{0}{1}", branch_no, now_str);
             // The prefix is the branch number plus the yyMMdd date, and only 15-character numbers
             // whose first 10 characters equal it are counted, so the prefix must be 10 characters
             // long. For example, "0001" + "161031" gives "0001161031", and the last 5 characters
             // are the daily sequence.
             string sql = @"           
             select top 1 package_no from (
-                select  substring(package_no,11,5) as package_no from t_jh_package_info where   left (package_no,10)=@tempStr  and len(package_no)=15
+                select  substring(package_no,11,5) as package_no from t_jh_package_info where   left (package_no,10)=@prefix  and len(package_no)=15
              ) t  order by package_no desc
 
             ";
             try
             {
-                string package_no = trans.Connection.Query<string>(sql, new { tempStr = tempStr }, trans, true).FirstOrDefault();
+                string package_no = trans.Connection.Query<string>(sql, new { prefix = prefix }, trans, true).FirstOrDefault();
                 int i;
                 // When no number exists yet for today, TryParse fails and the value becomes 0, so
                 // the first box of the day gets sequence 00001.
@@ -214,7 +214,7 @@ namespace JalviNo.eShop.Tools.LabelProServices
                 // For example, if the highest existing sequence is "00042", the result is
                 // "000116103100043". Padding to 5 digits keeps the descending text sort in the
                 // query numeric.
-                string code = string.Format("{0}{1}", tempStr, i.ToString().PadLeft(5, '0'));//前缀再PAD5位；
+                string code = string.Format("{0}{1}", prefix, i.ToString().PadLeft(5, '0'));//前缀再PAD5位；
                 return code;
             }
             catch (Exception ex)
