@@ -309,8 +309,8 @@ namespace JalviNo.eShop.Tools.LabelProServices
             }
             catch (Exception ex)
             {
-                // Any query error returns an empty table, which callers cannot tell apart from
-                // having nothing to print.
+                // Any query error returns a table with no columns; an empty result keeps its
+                // columns.
                 return new DataTable();
             }
         }
